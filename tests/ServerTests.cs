@@ -59,8 +59,9 @@ public class ServerTests : IDisposable
     public void ClosedClientIsDroppedAndOthersChatOn()
     {
         Assert.Equal("Waiting", Printed());
-        TcpClient a = Join(), b = Join();
+        TcpClient a = Join(), b = Join(), reset = Join();
         a.Close();
+        reset.Client.Close(0);
         Thread.Sleep(200);
         Send(b, "one");
         Assert.Equal("one", Read(b, 3));

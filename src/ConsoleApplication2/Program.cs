@@ -48,17 +48,18 @@ namespace ConsoleApplication2
                 clients.Add(mykey,client);
             byte[] data = new byte[1024];
 
-            client.Send(Encoding.ASCII.GetBytes("welcome"));
+            try { client.Send(Encoding.ASCII.GetBytes("welcome")); } catch (SocketException) { }
             while (true)
             {
-                int recv =client.Receive(data);
+                int recv = 0;
+                try { recv =client.Receive(data); } catch (SocketException) { }
                 if (recv == 0)
                     break;
                 Console.WriteLine(Encoding.ASCII.GetString(data, 0, recv));
                 lock (clients)
                 {
                     foreach(Socket other in clients.Values)
-                    other.Send(data, recv, SocketFlags.None);
+                    try { other.Send(data, recv, SocketFlags.None); } catch (SocketException) { }
                 }
             }
             lock (clients)
